@@ -34,6 +34,8 @@ namespace OnlineProfileManager
             [PreserveSig] int ActivateForFile(IntPtr appId, IntPtr itemArray, IntPtr verb, out uint processId);
             [PreserveSig] int ActivateForProtocol(IntPtr appId, IntPtr itemArray, out uint processId);
         }
+        [ComImport, Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C")]
+        private class ApplicationActivationManager { }
         internal static bool IsDesktopName(string name) { return DesktopNames.Any(n => n.Equals(name, StringComparison.OrdinalIgnoreCase)); }
         internal static bool IsSupportedExecutable(string path) { return !string.IsNullOrWhiteSpace(path) && IsDesktopName(Path.GetFileNameWithoutExtension(path)); }
         internal static bool SameExecutable(string a, string b)

@@ -14,6 +14,16 @@ using System.IO.Compression;
 
 namespace OnlineProfileManager
 {
+    static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+            if (args.Length > 0) return Diagnostics.Run(args);
+            Application.Run(new SimpleMainForm(new ProfileInstaller())); return 0;
+        }
+    }
     internal static class ConfigMerge
     {
         private sealed class Section { internal string Name; internal List<string> Lines = new List<string>(); }
@@ -173,9 +183,9 @@ namespace OnlineProfileManager
             string line = Parse(text)[0].Lines.FirstOrDefault(l => Regex.IsMatch(l, @"^\s*model_instructions_file\s*=")); if (line == null) return null;
             var match = Regex.Match(line, @"=\s*(['""])(.*?)\1"); if (!match.Success) return null;
             string value = match.Groups[2].Value.Replace("\\\\", "\\");
-            if (value.StartsWith("~/.codex/", StringComparison.Ordinal)) return Path.Combine(codexHome, value.Substring(9).Replace('/', '\\'));
-            if (value.StartsWith("~/", StringComparison.Ordinal)) return Path.Combine(userHome, value.Substring(2).Replace('/', '\\'));
-            return Path.GetFullPath(Path.IsPathRooted(value) ? value.Replace('/', '\\') : Path.Combine(codexHome, value.Replace('/', '\\')));
+            if (value.StartsWith("~/.codex/", StringComparison.Ordinal)) return Path.Combine(codexHome, value.Substring(9).Replace('/', Path.DirectorySeparatorChar));
+            if (value.StartsWith("~/", StringComparison.Ordinal)) return Path.Combine(userHome, value.Substring(2).Replace('/', Path.DirectorySeparatorChar));
+            return Path.GetFullPath(Path.IsPathRooted(value) ? value.Replace('/', Path.DirectorySeparatorChar) : Path.Combine(codexHome, value.Replace('/', Path.DirectorySeparatorChar)));
         }
     }
 }

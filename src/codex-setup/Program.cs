@@ -115,7 +115,7 @@ namespace OnlineProfileManager
                 "\r\n\r\nconfig 仅替换或补上提示词路径；其他设置保持原样。\r\n更新前自动备份。";
         }
 
-        public System.Threading.Tasks.Task<string> ApplyAsync(InstallOptions options, Action<int, string> progress)
+        public System.Threading.Tasks.Task<string> ApplyAsync(InstallOptions options, Action<int, string> progress = null)
         {
             ValidateOptions(options);
             if (!IsPackageReady) throw new System.InvalidOperationException("请先激活或恢复设备凭据。");
@@ -138,7 +138,7 @@ namespace OnlineProfileManager
             }));
         }
 
-        public System.Threading.Tasks.Task<string> RestoreLatestAsync(Action<int, string> progress)
+        public System.Threading.Tasks.Task<string> RestoreLatestAsync(Action<int, string> progress = null)
         {
             return System.Threading.Tasks.Task.Run(() => WithLock(() => RestoreCore(progress)));
         }
@@ -163,7 +163,7 @@ namespace OnlineProfileManager
 
         private string WithLock(System.Func<string> work)
         {
-            using (var mutex = new Mutex(false, "Local\\OnlineProfileManager-" + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value))
+            using (var mutex = new Mutex(false, "Local\\OnlineProfileManager-" + Environment.UserName))
             {
                 bool owns = false;
                 try { try { owns = mutex.WaitOne(0); } catch (AbandonedMutexException) { owns = true; } if (!owns) throw new System.InvalidOperationException("另一个更新窗口正在执行，请稍后再试。"); return work(); }

@@ -19,11 +19,11 @@ namespace OnlineProfileManager
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "launcher-fixture");
             string manifest = "<Package xmlns='http://schemas.microsoft.com/appx/manifest/foundation/windows10'><Applications><Application Id='App' Executable='app/ChatGPT.exe'/><Application Id='CodexChromeNativeHost' Executable='app/extension-host.exe'/><Application Id='CodexCoreCommandRunner' Executable='app/codex-command-runner.exe'/></Applications></Package>";
-            string packageFixture = serializer.Serialize(new[] { new { Name = "OpenAI.Codex", PackageFamilyName = "OpenAI.Codex_fixture", InstallLocation = root, Manifest = manifest } });
+            string packageFixture = serializer.Serialize(new[] { new { Name = "OpenAI.Codex", Family = "OpenAI.Codex_fixture", Location = root, Manifest = manifest } });
             List<DesktopClientTarget> parsed = CodexClientRestarter.ParsePackages(packageFixture, path => true);
             Require(parsed.Count == 1 && parsed[0].AppId == "OpenAI.Codex_fixture!App", "Store activation target differs.");
             Require(parsed[0].Executable == System.IO.Path.Combine(root, "app", "ChatGPT.exe"), "Store executable path differs.");
-            Require(CodexClientRestarter.ParsePackages(serializer.Serialize(new[] { new { Name = "OpenAI.Codex", PackageFamilyName = "OpenAI.Codex_fixture", InstallLocation = root, Manifest = "<Package><Applications><Application Id='Escape' Executable='../other/ChatGPT.exe'/></Applications></Package>" } }), path => true).Count == 0, "Manifest traversal was not rejected.");
+            Require(CodexClientRestarter.ParsePackages(serializer.Serialize(new[] { new { Name = "OpenAI.Codex", Family = "OpenAI.Codex_fixture", Location = root, Manifest = "<Package><Applications><Application Id='Escape' Executable='../other/ChatGPT.exe'/></Applications></Package>" } }), path => true).Count == 0, "Manifest traversal was not rejected.");
             Require(CodexClientRestarter.ParsePackages(packageFixture, path => false).Count == 0, "Missing executable accepted.");
             Require(CodexClientRestarter.SameExecutable("C:\\Apps\\ChatGPT.exe", "c:\\apps\\ChatGPT.exe"), "Windows path comparison failed.");
             Require(!CodexClientRestarter.SameExecutable("C:\\Apps\\ChatGPT.exe", "D:\\Other\\ChatGPT.exe"), "Different apps were considered equal.");

@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace OnlineProfileManager.Tests
+{
+    public class ActivationTests
+    {
+        [Fact]
+        public void ActivationIsRefusedByTheStandIn()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            new Thread(() => LicenseServer.Program.Main(new[] { port.ToString() })) { IsBackground = true }.Start();
+            for (int i = 0; i < 50; i++) { try { using (new TcpClient("127.0.0.1", port)) break; } catch (SocketException) { Thread.Sleep(100); } }
+            Environment.SetEnvironmentVariable("CODEX_SERVICE_URL", "http://127.0.0.1:" + port);
+            string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            var installer = new ProfileInstaller(Path.Combine(root, "home"), Path.Combine(root, "local"), null);
+            var error = Assert.Throws<InvalidOperationException>(() => installer.ActivateAsync("CX-ANY").GetAwaiter().GetResult());
+            Assert.Equal(LicenseServer.Program.Refusal, error.Message);
+            Assert.False(installer.IsPackageReady);
+            Assert.False(File.Exists(Path.Combine(root, "local", "obtetix", "在线配置部署工具", "device.bin")));
+        }
+
+        [Fact]
+        public void ReleaseVerifierRejectsUnsignedTamperedAndMismatchedData()
+        {
+            string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"schema_version\":1,\"version\":\"1.0\",\"object_key\":\"k\",\"size\":1,\"sha256\":\"" + new string('0', 64) + "\",\"manifest_sha256\":\"" + new string('0', 64) + "\"}"));
+            var verifier = new ReleaseVerifier();
+            Assert.Equal("发布签名校验失败。", Assert.Throws<InvalidDataException>(() => verifier.VerifyRelease(new SignedRelease { payload = payload, signature = Convert.ToBase64String(new byte[256]) })).Message);
+            Assert.Equal("发布签名格式异常。", Assert.Throws<InvalidDataException>(() => verifier.VerifyRelease(new SignedRelease { payload = payload, signature = "!tampered!" })).Message);
+            byte[] package = Encoding.UTF8.GetBytes("package");
+            var metadata = new ReleaseMetadata { size = package.Length, sha256 = ReleaseVerifier.Sha256(package) };
+            ReleaseVerifier.VerifyPackageBytes(package, metadata);
+            Assert.Throws<InvalidDataException>(() => ReleaseVerifier.VerifyPackageBytes(Encoding.UTF8.GetBytes("package!"), metadata));
+            Assert.Throws<InvalidDataException>(() => ReleaseVerifier.VerifyPackageBytes(Encoding.UTF8.GetBytes("PACKAGE"), metadata));
+        }
+    }
+}
