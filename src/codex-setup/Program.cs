@@ -507,7 +507,7 @@ namespace OnlineProfileManager
                 if (journal.directories == null || !journal.directories.Any(d => !d.existed && d.target == directory)) throw new System.IO.InvalidDataException("新增目录清单异常。");
         }
 
-        private static bool ValidHash(string value) { return value != null && System.Text.RegularExpressions.Regex.IsMatch(value, "^[0-9a-fA-F]{64}$"); }
+        internal static bool ValidHash(string value) { return value != null && System.Text.RegularExpressions.Regex.IsMatch(value, "^[0-9a-fA-F]{64}$"); }
         private bool DirectoryTargetAllowed(string path)
         {
             if (!System.IO.Path.IsPathRooted(path) || !SameHash(System.IO.Path.GetFullPath(path), path)) return false;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace OnlineProfileManager
@@ -29,7 +28,7 @@ namespace OnlineProfileManager
                 if (!rsa.VerifyData(payload, "SHA256", signature)) throw new InvalidDataException("发布签名校验失败。");
             }
             var metadata = new JavaScriptSerializer().Deserialize<ReleaseMetadata>(Encoding.UTF8.GetString(payload));
-            if (metadata == null || metadata.schema_version != 1 || string.IsNullOrWhiteSpace(metadata.version) || string.IsNullOrWhiteSpace(metadata.object_key) || metadata.size < 1 || !Hex(metadata.sha256) || !Hex(metadata.manifest_sha256)) throw new InvalidDataException("发布信息格式异常。");
+            if (metadata == null || metadata.schema_version != 1 || string.IsNullOrWhiteSpace(metadata.version) || string.IsNullOrWhiteSpace(metadata.object_key) || metadata.size < 1 || !ProfileInstaller.ValidHash(metadata.sha256) || !ProfileInstaller.ValidHash(metadata.manifest_sha256)) throw new InvalidDataException("发布信息格式异常。");
             return metadata;
         }
 
@@ -44,7 +43,6 @@ namespace OnlineProfileManager
             if (bytes == null || bytes.LongLength != metadata.size || Sha256(bytes) != metadata.sha256.ToLowerInvariant()) throw new InvalidDataException("资源包大小或校验值不符。");
         }
 
-        internal static string Sha256(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
-        private static bool Hex(string value) { return value != null && Regex.IsMatch(value, "^[0-9a-fA-F]{64}$"); }
+        internal static string Sha256(byte[] bytes) { return ProfileInstaller.Hash(bytes); }
     }
 }
