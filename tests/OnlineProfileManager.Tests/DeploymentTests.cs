@@ -73,6 +73,18 @@ namespace OnlineProfileManager.Tests
         }
 
         [Fact]
+        public void RestoreStopsAtAFileHeldOpenAndFinishesOnceItIsClosed()
+        {
+            var installer = Prepared();
+            installer.ApplyCore(new InstallOptions(), null);
+            string held = Path.Combine(Codex, "AGENTS.md");
+            using (new FileStream(held, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Equal(held, Assert.Throws<RestoreFileBusyException>(() => installer.RestoreCore(null)).File);
+            installer.RestoreCore(null);
+            Assert.Equal(Config, File.ReadAllText(Path.Combine(Codex, "config.toml")));
+        }
+
+        [Fact]
         public void PackagePathThatClimbsOutIsRefused()
         {
             Assert.Equal("配置包路径异常。", Assert.Throws<InvalidDataException>(() => Prepared("codex/../escape.md").VerifyPayload()).Message);
