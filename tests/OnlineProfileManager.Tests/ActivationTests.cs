@@ -14,6 +14,7 @@ namespace OnlineProfileManager.Tests
     public class ActivationTests
     {
         readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string CredentialFile => Path.Combine(root, "local", "obtetix", "在线配置部署工具", "device.bin");
 
         // 在空闲端口启动授权替身，并让安装器经 CODEX_SERVICE_URL 连到它。
         ProfileInstaller AgainstStandIn()
@@ -32,7 +33,7 @@ namespace OnlineProfileManager.Tests
             var error = Assert.Throws<InvalidOperationException>(() => installer.ActivateAsync("CX-ANY").GetAwaiter().GetResult());
             Assert.Equal(LicenseServer.Program.Refusal, error.Message);
             Assert.False(installer.IsPackageReady);
-            Assert.False(File.Exists(Path.Combine(root, "local", "obtetix", "在线配置部署工具", "device.bin")));
+            Assert.False(File.Exists(CredentialFile));
         }
 
         [Fact]
@@ -40,10 +41,9 @@ namespace OnlineProfileManager.Tests
         {
             var installer = AgainstStandIn();
             Assert.False(await installer.ResumeAsync());
-            string credentialFile = Path.Combine(root, "local", "obtetix", "在线配置部署工具", "device.bin");
             var entropy = (byte[])typeof(OnlineService).GetField("Entropy", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            Directory.CreateDirectory(Path.GetDirectoryName(credentialFile));
-            File.WriteAllBytes(credentialFile, ProtectedData.Protect(Encoding.UTF8.GetBytes("stored-credential"), entropy, DataProtectionScope.CurrentUser));
+            Directory.CreateDirectory(Path.GetDirectoryName(CredentialFile));
+            File.WriteAllBytes(CredentialFile, ProtectedData.Protect(Encoding.UTF8.GetBytes("stored-credential"), entropy, DataProtectionScope.CurrentUser));
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => installer.ResumeAsync());
             Assert.Equal(LicenseServer.Program.Refusal, error.Message);
             Assert.False(installer.IsPackageReady);
