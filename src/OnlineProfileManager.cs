@@ -145,7 +145,7 @@ namespace OnlineProfileManager
                     string folder = Path.Combine(root, vendor);
                     foreach (string name in DesktopNames) { string file = Path.Combine(folder, name + ".exe"); if (File.Exists(file)) yield return new DesktopClientTarget { DisplayName = name, Executable = file, Source = "常见安装目录" }; }
                     string[] versions = new string[0];
-                    try { if (Directory.Exists(folder)) versions = Directory.GetDirectories(folder, "app-*", SearchOption.TopDirectoryOnly).OrderByDescending(x => x, StringComparer.OrdinalIgnoreCase).ToArray(); }
+                    try { if (Directory.Exists(folder)) versions = Directory.GetDirectories(folder, "app-*", SearchOption.TopDirectoryOnly).OrderByDescending(x => { Version number; return Version.TryParse(Path.GetFileName(x).Substring(4), out number) ? number : null; }).ThenByDescending(x => x, StringComparer.OrdinalIgnoreCase).ToArray(); }
                     catch (IOException) { } catch (UnauthorizedAccessException) { }
                     foreach (string version in versions) foreach (string name in DesktopNames) { string file = Path.Combine(version, name + ".exe"); if (File.Exists(file)) yield return new DesktopClientTarget { DisplayName = name, Executable = file, Source = "版本安装目录" }; }
                 }

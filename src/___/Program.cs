@@ -183,7 +183,7 @@ namespace OnlineProfileManager
             string line = Parse(text)[0].Lines.FirstOrDefault(l => Regex.IsMatch(l, @"^\s*model_instructions_file\s*=")); if (line == null) return null;
             var match = Regex.Match(line, @"=\s*(['""])(.*?)\1"); if (!match.Success) return null;
             string value = match.Groups[2].Value.Replace("\\\\", "\\");
-            if (value.StartsWith("~/.codex/", StringComparison.Ordinal)) return Path.Combine(codexHome, value.Substring(9).Replace('/', Path.DirectorySeparatorChar));
+            if (value.StartsWith("~/.codex/", StringComparison.Ordinal)) return Path.Combine(userHome, ".codex", value.Substring(9).Replace('/', Path.DirectorySeparatorChar));
             if (value.StartsWith("~/", StringComparison.Ordinal)) return Path.Combine(userHome, value.Substring(2).Replace('/', Path.DirectorySeparatorChar));
             return Path.GetFullPath(Path.IsPathRooted(value) ? value.Replace('/', Path.DirectorySeparatorChar) : Path.Combine(codexHome, value.Replace('/', Path.DirectorySeparatorChar)));
         }

@@ -107,6 +107,7 @@ namespace OnlineProfileManager.Tests
             string codexHome = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex");
             string before = "\uFEFF# 顶部注释\r\nmodel = \"gpt-5\" # 备注\r\nmodel_instructions_file = \"\"\"\r\nold.md\r\n\"\"\"\r\nnotes = '''\r\nmodel_instructions_file = \"inside.md\"\r\n'''\r\n\r\n[profiles.x]\r\nmodel_instructions_file = \"keep.md\"\r\n";
             Assert.Equal(before.Replace("\"\"\"\r\nold.md\r\n\"\"\"", "\"~/.codex/prompts/gptastra.md\""), ConfigMerge.Merge("", before, null, codexHome, "gptastra.md"));
+            Assert.Equal(Path.Combine(Home, ".codex", "prompts", "gptastra.md"), ConfigMerge.InstructionsPath("model_instructions_file = \"~/.codex/prompts/gptastra.md\"", Home, Path.Combine(root, "custom")));
         }
     }
 }

@@ -67,14 +67,16 @@ namespace OnlineProfileManager
             var closing = new List<Process>();
             foreach (var holder in error.Holders)
             {
+                Process process = null;
                 try
                 {
-                    var process = Process.GetProcessById(holder.Item1);
-                    if (process.StartTime.ToFileTime() == holder.Item2 && process.CloseMainWindow()) closing.Add(process); else process.Dispose();
+                    process = Process.GetProcessById(holder.Item1);
+                    if (process.StartTime.ToFileTime() == holder.Item2 && process.CloseMainWindow()) { closing.Add(process); process = null; }
                 }
                 catch (ArgumentException) { }
                 catch (InvalidOperationException) { }
                 catch (System.ComponentModel.Win32Exception) { }
+                finally { process?.Dispose(); }
             }
             var deadline = DateTime.UtcNow.AddSeconds(10);
             foreach (var process in closing) using (process) process.WaitForExit((int)Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds));
