@@ -1,18 +1,10 @@
-using Microsoft.Win32.SafeHandles;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Web.Script.Serialization;
-using System.Management;
-using System.IO.Compression;
 
 namespace OnlineProfileManager
 {

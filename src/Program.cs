@@ -1,16 +1,9 @@
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.Management;
-using System.IO.Compression;
 
 namespace OnlineProfileManager
 {

@@ -1,13 +1,5 @@
-using System.Collections.Concurrent;
-using SdPath = System.IO.Path;
 using System.IO;
-using System.IO.Compression;
-using System.Management;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using System.Drawing;
-using System.Security.Principal;
 
 namespace OnlineProfileManager
 {

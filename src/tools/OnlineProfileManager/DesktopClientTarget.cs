@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using System.Management;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 
 namespace OnlineProfileManager
 {

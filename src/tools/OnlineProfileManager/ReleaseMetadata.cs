@@ -1,7 +1,3 @@
-using System.Management;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace OnlineProfileManager
 {
     public sealed class ReleaseMetadata
