@@ -17,7 +17,7 @@ namespace OnlineProfileManager
 {
     internal static partial class CodexClientRestarter
     {
-        // 扩散枚举名词表：官方“ChatGPT”/“Codex”与社区同名二进制，要求名词全等。
+        // 桌面客户端的程序名：官方“ChatGPT”/“Codex”与社区同名程序，要求名称全等。
         private static readonly string[] DesktopNames = new[] { "ChatGPT", "Codex", "codex-x", "codex-plus-plus" };
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr window);
         [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr window, int command);
@@ -46,7 +46,6 @@ namespace OnlineProfileManager
             public string Location { get; set; }
             public string Manifest { get; set; }
         }
-        // ---- Registration-first discovery ----
         internal static List<DesktopClientTarget> ParsePackages(string text, Func<string, bool> exists)
         {
             var result = new List<DesktopClientTarget>();
@@ -64,7 +63,7 @@ namespace OnlineProfileManager
                     if (string.IsNullOrWhiteSpace(relative) || string.IsNullOrWhiteSpace(id)) continue;
                     string root = Path.GetFullPath(record.Location).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     string exe = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
-                    // 双条件：来自包注册（身份/应用 ID），且目录与名词双重属实；任一不成立都不进显式目标表。
+                    // 双条件：来自包注册（身份/应用 ID），且目录与名称双重属实；任一不成立都不进显式目标表。
                     if (!exe.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !IsSupportedExecutable(exe) || !exists(exe)) continue;
                     result.Add(new DesktopClientTarget { DisplayName = Path.GetFileNameWithoutExtension(exe).Equals("ChatGPT", StringComparison.OrdinalIgnoreCase) ? "ChatGPT" : "Codex", Executable = exe, AppId = record.Family + "!" + id, Source = "Windows 应用注册" });
                 }
@@ -78,8 +77,8 @@ namespace OnlineProfileManager
                 string powerShell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
                 if (!File.Exists(powerShell)) return new List<DesktopClientTarget>();
                 // 只读查询 OpenAI 包及清单；用 Base64 参数避免命令行转义伪造包坐标或清单内容。
-                string readOnly = "$ErrorActionPreference='Stop';$ProgressPreference='SilentlyContinue';[Console]::OutputEncoding=New-Object System.Text.UTF8Encoding($false);$items=@(Get-AppxPackage -Name '*OpenAI*' | Where-Object {$_.Name -in @('OpenAI.Codex','OpenAI.ChatGPT','OpenAI.ChatGPT-Desktop')} | ForEach-Object { $m=Get-AppxPackageManifest -Package $_.PackageFullName; [pscustomobject]@{Name=$_.Name;Family=$_.PackageFamilyName;Location=$_.InstallLocation;Manifest=$m.OuterXml} });ConvertTo-Json -InputObject $items -Depth 4 -Compress";
-                string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(readOnly));
+                string query = "$ErrorActionPreference='Stop';$ProgressPreference='SilentlyContinue';[Console]::OutputEncoding=New-Object System.Text.UTF8Encoding($false);$items=@(Get-AppxPackage -Name '*OpenAI*' | Where-Object {$_.Name -in @('OpenAI.Codex','OpenAI.ChatGPT','OpenAI.ChatGPT-Desktop')} | ForEach-Object { $m=Get-AppxPackageManifest -Package $_.PackageFullName; [pscustomobject]@{Name=$_.Name;Family=$_.PackageFamilyName;Location=$_.InstallLocation;Manifest=$m.OuterXml} });ConvertTo-Json -InputObject $items -Depth 4 -Compress";
+                string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(query));
                 using (var process = Process.Start(new ProcessStartInfo { FileName = powerShell, Arguments = "-NoLogo -NoProfile -NonInteractive -EncodedCommand " + encoded, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 }))
                 {
                     var output = process.StandardOutput.ReadToEndAsync(); process.StandardError.ReadToEndAsync();

@@ -250,14 +250,13 @@ namespace OnlineProfileManager
 
         private byte[] Relocate(PayloadFile file, byte[] bytes, InstallOptions options)
         {
-            string relative = file.path;
             if (!file.text_rewritable) return bytes;
             string text; try { text = Utf8.GetString(bytes); } catch (DecoderFallbackException) { return bytes; }
             string original = text;
             text = MapPath(text, manifest.source_codex_home, codex);
             text = MapPath(text, manifest.source_localappdata, local);
             text = MapPath(text, manifest.source_home, home);
-            if (relative == "codex/config.toml")
+            if (file.path == "codex/config.toml")
             {
                 var existingConfig = System.IO.File.Exists(System.IO.Path.Combine(codex, "config.toml")) ? Utf8.GetString(System.IO.File.ReadAllBytes(System.IO.Path.Combine(codex, "config.toml"))) : "";
                 text = ConfigMerge.Merge(text, existingConfig, options.ApiToken, codex, PromptFile(options.PromptMode));
